@@ -65,10 +65,10 @@ namespace Lua
 		/// Called by the engine each time it needs more chunk text. Returning a size of 0 tells the
 		/// engine the stream is exhausted, so an empty stream yields no chunk text.
 		/// </summary>
-		unsafe sbyte* read(lua_State* L, void* ud, uint* sz)
+		unsafe sbyte* read(lua_State* L, void* ud, nuint* sz)
 		{
 			var buffer = this.buffer;
-			*sz = (uint)stream.Read(buffer, 0, buffer.Length);
+			*sz = (nuint)stream.Read(buffer, 0, buffer.Length);
 			// The pointer stays valid after return only because the buffer is pinned; the engine
 			// reads it before the next call overwrites it.
 			var bufferPtr = bufferHandle.AddrOfPinnedObject().ToPointer();
