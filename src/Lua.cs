@@ -77,7 +77,7 @@ namespace Lua
 
 		protected virtual void Dispose(bool disposing)
 		{
-			if (disposing) {
+			if (disposing && bufferHandle.IsAllocated) {
 				bufferHandle.Free();
 			}
 		}
@@ -141,6 +141,7 @@ namespace Lua
 		{
 			if (disposing) {
 				Module1.delete(_allocated);
+				_allocated = null;
 			}
 		}
 

@@ -55,6 +55,7 @@ public class LuaTests
 		LuaWrapper.lua_close(L);
 		Assert.Equal((nuint)0, tracker.Allocated);
 		tracker.Dispose();
+		tracker.Dispose();
 	}
 
 	[Fact]
