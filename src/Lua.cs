@@ -124,7 +124,7 @@ namespace Lua
 		{
 			// The counter lives in native memory so native allocation code can update it through
 			// the pointer.
-			var tracker = (uint*)Module1.@new((uint)sizeof(uint));
+			var tracker = (uint*)NativeMemory.Alloc(sizeof(uint));
 			_allocated = tracker != null ? (uint*)tracker : null;
 			*_allocated = 0;
 		}
@@ -140,7 +140,7 @@ namespace Lua
 		protected virtual unsafe void Dispose(bool disposing)
 		{
 			if (disposing) {
-				Module1.delete(_allocated);
+				NativeMemory.Free(_allocated);
 				_allocated = null;
 			}
 		}

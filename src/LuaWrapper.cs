@@ -20,18 +20,6 @@ namespace Lua
 	public unsafe delegate sbyte* LuaReader(lua_State* L, void* ud, nuint* sz);
 	public unsafe delegate int LuaWriter(lua_State* L, void* p, uint sz, void* ud);
 	public unsafe delegate void LuaHook(lua_State* L, lua_Debug* ar);
-	internal static unsafe class Module1
-	{
-		public static void* @new(uint size)
-		{
-			return NativeMemory.Alloc(size);
-		}
-
-		public static void delete(void* p)
-		{
-			NativeMemory.Free(p);
-		}
-	}
 	public static unsafe class LuaWrapper
 	{
 		const string lua = "lua5.3";
