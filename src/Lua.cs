@@ -42,12 +42,10 @@ namespace Lua
 		public unsafe LuaStreamReader(Stream stream)
 		{
 			this.stream = stream;
-			var buffer = new byte[16384];
-			this.buffer = buffer;
+			buffer = new byte[16384];
 			// Pinned so the native side can keep reading the buffer while the GC runs; the handle
 			// is released only in Dispose.
-			var bufferHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
-			this.bufferHandle = bufferHandle;
+			bufferHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
 			// Kept in a field so the delegate handed to native code is not collected while the
 			// engine still holds it.
 			readerDelegate = read;
@@ -67,12 +65,10 @@ namespace Lua
 		/// </summary>
 		unsafe sbyte* read(lua_State* L, void* ud, nuint* sz)
 		{
-			var buffer = this.buffer;
 			*sz = (nuint)stream.Read(buffer, 0, buffer.Length);
 			// The pointer stays valid after return only because the buffer is pinned; the engine
 			// reads it before the next call overwrites it.
-			var bufferPtr = bufferHandle.AddrOfPinnedObject().ToPointer();
-			return (sbyte*)bufferPtr;
+			return (sbyte*)bufferHandle.AddrOfPinnedObject();
 		}
 
 		protected virtual void Dispose(bool disposing)
@@ -124,8 +120,7 @@ namespace Lua
 		{
 			// The counter lives in native memory so native allocation code can update it through
 			// the pointer.
-			var tracker = (uint*)NativeMemory.Alloc(sizeof(uint));
-			_allocated = tracker != null ? (uint*)tracker : null;
+			_allocated = (uint*)NativeMemory.Alloc(sizeof(uint));
 			*_allocated = 0;
 		}
 
@@ -133,7 +128,7 @@ namespace Lua
 		{
 			get
 			{
-				return (nuint)(*_allocated);
+				return *_allocated;
 			}
 		}
 
@@ -161,7 +156,7 @@ namespace Lua
 		public delegate void Interjection(nint L);
 
 		string message;
-		System.Text.Encoding messageEncoding;
+		Encoding messageEncoding;
 		bool cancelled;
 		ConcurrentQueue<Interjection> interjections;
 		nint L;
@@ -182,7 +177,7 @@ namespace Lua
 		/// Only records the request and turns the hook on; the engine's thread acts on it the next
 		/// time the hook fires.
 		/// </summary>
-		public void Cancel(string message, System.Text.Encoding messageEncoding)
+		public void Cancel(string message, Encoding messageEncoding)
 		{
 			this.message = message;
 			this.messageEncoding = messageEncoding;
